@@ -1,0 +1,90 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Http.Json;
+using System.Runtime.Versioning;
+using System.Security.Authentication;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Fentania.Common.Connections.Connectors;
+
+namespace Fentania.Common.Connections.Authentication;
+
+[ExcludeFromCodeCoverage]
+[UnsupportedOSPlatform("browser")]
+[SuppressMessage("ReSharper", "InvertIf")]
+internal class AuthenticationHandler(HttpMessageHandler httpClientHandler, GrpcConnectionOptions grpcConnectionOptions) :
+    IAuthenticationTokenProvider, IDisposable
+{
+    private string AuthenticationEndpoint { get; } = grpcConnectionOptions.AuthenticationEndpoint!.TrimEnd('/');
+    private string Username { get; } = grpcConnectionOptions.Username!;
+    private string Password { get; } = grpcConnectionOptions.Password!;
+    private AuthenticationToken? AccessToken { get; set; }
+    private readonly HttpClient _httpClient = new(httpClientHandler)
+    {
+        DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrHigher,
+        Timeout = TimeSpan.FromSeconds(30)
+    };
+    private const string AuthenticationEndpointPath = "realms/Fentania/protocol/openid-connect/token";
+
+    public async ValueTask<AuthenticationToken> GetTokenAsync(CancellationToken token = default)
+    {
+        if (AccessToken?.ValidUntil != null && DateTime.UtcNow < AccessToken.ValidUntil.Value.AddMinutes(-1))
+        {
+            return AccessToken;
+        }
+        var request = new HttpRequestMessage(HttpMethod.Post, $"{AuthenticationEndpoint}/{AuthenticationEndpointPath}")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                { "client_id", Username },
+                { "client_secret", Password },
+                { "grant_type", "client_credentials" }
+            })
+        };
+        var response = await _httpClient.SendAsync(request, token);
+        var responseBody = await response.Content.ReadAsStringAsync(token);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new AuthenticationException($"Authentication request failed with status code '{response.StatusCode}' and body '{responseBody}'");
+        }
+        var accessTokenResult = JsonSerializer.Deserialize<AuthenticationResult>(responseBody);
+        if (string.IsNullOrWhiteSpace(accessTokenResult?.AccessToken))
+        {
+            throw new AuthenticationException($"{accessTokenResult?.Error}: {accessTokenResult?.ErrorDescription}");
+        }
+
+        AccessToken = new AuthenticationToken
+        {
+            Scheme = accessTokenResult.TokenType,
+            Value = accessTokenResult.AccessToken,
+            ValidUntil = DateTime.UtcNow.AddSeconds(accessTokenResult.ExpiresIn ?? 0)
+        };
+        return AccessToken;
+    }
+
+    public void ResetToken()
+    {
+        AccessToken = null;
+    }
+
+    public void Dispose()
+    {
+        _httpClient.Dispose();
+    }
+}
+
+[ExcludeFromCodeCoverage]
+public class AuthenticationResult
+{
+    [JsonPropertyName("access_token")]
+    public string? AccessToken { get; set; }
+    [JsonPropertyName("error")]
+    public string? Error { get; set; }
+    [JsonPropertyName("error_description")]
+    public string? ErrorDescription { get; set; }
+    [JsonPropertyName("error_uri")]
+    public string? ErrorUri { get; set; }
+    [JsonPropertyName("expires_in")]
+    public long? ExpiresIn { get; set; }
+    [JsonPropertyName("token_type")]
+    public string? TokenType { get; set; }
+}

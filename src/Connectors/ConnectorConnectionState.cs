@@ -1,0 +1,7 @@
+namespace Fentania.Common.Connections.Connectors;
+
+public enum ConnectorConnectionState
+{
+    Disconnected = 1,
+    Connected = 2
+}
