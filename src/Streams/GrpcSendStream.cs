@@ -20,14 +20,19 @@ namespace Fentania.Common.Connections.Streams {
 
         private readonly bool                                                    _disconnectWhenMessageDropped;
         private readonly ILogger?                                                _log;
-        private readonly GrpcEventClientStreamRequestAsync<TEventMessage>        _grpcStreamRequest;
+        private readonly GrpcEventClientStreamRequestAsync<TEventMessage>?       _grpcStreamRequest;
         private readonly Channel<TEventMessage>                                  _messageChannel;
         private readonly StreamWriterComposite<TEventMessage>                    _streamWriterComposite;
         private          CancellationTokenSource?                                _streamWritingCancellationTokenSource;
         private          TaskCompletionSource?                                   _writerTaskCompletionSource;
         private          AsyncClientStreamingCall<TEventMessage, Empty>?         _asyncClientStreamingCall;
 
-        public GrpcSendStream(ILogger? logger = null, int channelMessageCapacity = DefaultChannelMessageCapacity, bool disconnectWhenMessageDropped = true) {
+        public GrpcSendStream(ILogger? logger = null, int channelMessageCapacity = DefaultChannelMessageCapacity, bool disconnectWhenMessageDropped = true) :
+            this(default(GrpcEventClientStreamRequestAsync<TEventMessage>), logger, channelMessageCapacity, disconnectWhenMessageDropped) {
+        }
+
+        private GrpcSendStream(GrpcEventClientStreamRequestAsync<TEventMessage>? grpcStreamRequest, ILogger? logger, int channelMessageCapacity, bool disconnectWhenMessageDropped) {
+            _grpcStreamRequest            = grpcStreamRequest;
             _log                          = logger;
             // With disconnectWhenMessageDropped the channel uses Wait, so TryWrite fails when the
             // channel is full and the sender disconnects. Without it, DropOldest makes TryWrite
@@ -41,18 +46,16 @@ namespace Fentania.Common.Connections.Streams {
             _streamWriterComposite        = new StreamWriterComposite<TEventMessage>();
             _disconnectWhenMessageDropped = disconnectWhenMessageDropped;
 
-            // This constructor body runs before the derived constructor assigns the request, so
-            // the field is always null here. Start then runs with no client call and waits for a
-            // server stream writer.
-            if (_grpcStreamRequest == null!) {
+            // Without a request delegate this is a server-side sender: it starts now and waits for
+            // a server stream writer. With one, the connection starts it once connected.
+            if (_grpcStreamRequest == null) {
                 Start();
             }
         }
 
         public GrpcSendStream(Func<Metadata, DateTime?, CancellationToken, AsyncClientStreamingCall<TEventMessage, Empty>> grpcStreamRequest,
             ILogger? logger = null, int channelMessageCapacity = DefaultChannelMessageCapacity, bool disconnectWhenMessageDropped = true) :
-            this(logger, channelMessageCapacity, disconnectWhenMessageDropped) {
-            _grpcStreamRequest = grpcStreamRequest.Invoke;
+            this((GrpcEventClientStreamRequestAsync<TEventMessage>)grpcStreamRequest.Invoke, logger, channelMessageCapacity, disconnectWhenMessageDropped) {
         }
 
         public override void Start(CancellationToken token = default) {
@@ -63,6 +66,7 @@ namespace Fentania.Common.Connections.Streams {
             }
             _log?.LogInformation("Starting gRPC stream sender for {TEventMessage}.", typeof(TEventMessage));
             _streamWritingCancellationTokenSource = new CancellationTokenSource();
+            var streamWritingToken = _streamWritingCancellationTokenSource.Token;
 
             // Without a request delegate no client call is made; the writer comes later from
             // HandleClientEventStreamRequestAsync.
@@ -71,44 +75,59 @@ namespace Fentania.Common.Connections.Streams {
                 StartStreamWriter(_asyncClientStreamingCall.RequestStream);
             }
             Task.Factory
-                .StartNew(WriteMessagesToStreamWriterLoopAsync, token, TaskCreationOptions.LongRunning, TaskScheduler.Default)
+                .StartNew(() => WriteMessagesToStreamWriterLoopAsync(streamWritingToken), token, TaskCreationOptions.LongRunning, TaskScheduler.Default)
                 .ContinueWith(HandleStreamWriterLoopException, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
         }
 
-        private async Task WriteMessagesToStreamWriterLoopAsync() {
+        private async Task WriteMessagesToStreamWriterLoopAsync(CancellationToken streamWritingToken) {
             try {
                 _log?.LogTrace("Start sending event messages of type: {TEventMessage}.", typeof(TEventMessage));
-                // Blocks until a writer is set. The result is ignored, so a cancelled wait falls
-                // through to the loop, and the combined token ends it.
-                await _streamWriterComposite.WaitForStreamWriterAsync(_streamWritingCancellationTokenSource!.Token).ConfigureAwait(false);
-                // Combines sender shutdown with the writer's own token, which is linked to the
-                // remote call's cancellation. Either one stops the loop.
-                using var combinedCancellationToken = _streamWritingCancellationTokenSource.Token.CombineWith(_streamWriterComposite.CancellationToken);
-
-                // Checking the token first avoids reading a message once cancellation is already
-                // known.
-                while (!combinedCancellationToken.Token.IsCancellationRequested && await _messageChannel.Reader.WaitToReadAsync(combinedCancellationToken.Token).ConfigureAwait(false)) {
+                // A server-side sender serves one subscriber after another until it is stopped.
+                do {
+                    // Blocks until a writer is set. The result is ignored, so a cancelled wait falls
+                    // through to the loop, and the combined token ends it.
+                    await _streamWriterComposite.WaitForStreamWriterAsync(streamWritingToken).ConfigureAwait(false);
+                    var streamWriter = _streamWriterComposite.StreamWriter;
+                    // Combines sender shutdown with the writer's own token, which is linked to the
+                    // remote call's cancellation. Either one stops the loop.
+                    using var combinedCancellationToken = streamWritingToken.CombineWith(_streamWriterComposite.CancellationToken);
                     try {
-                        TEventMessage message = await _messageChannel.Reader.ReadAsync(combinedCancellationToken.Token).ConfigureAwait(false);
-                        await _streamWriterComposite.StreamWriter!.WriteAsync(message, combinedCancellationToken.Token).ConfigureAwait(false);
+                        // Checking the token first avoids reading a message once cancellation is already
+                        // known.
+                        while (!combinedCancellationToken.Token.IsCancellationRequested && await _messageChannel.Reader.WaitToReadAsync(combinedCancellationToken.Token).ConfigureAwait(false)) {
+                            try {
+                                TEventMessage message = await _messageChannel.Reader.ReadAsync(combinedCancellationToken.Token).ConfigureAwait(false);
+                                await _streamWriterComposite.StreamWriter!.WriteAsync(message, combinedCancellationToken.Token).ConfigureAwait(false);
+                            }
+                            catch (OperationCanceledException) {
+                                _log?.LogTrace("Stopped sending event messages of type: '{TEventMessage}', because the running task was cancelled.", typeof(TEventMessage));
+                                throw;
+                            }
+                            catch (Exception ex) when (ex is RpcException or InvalidOperationException) {
+                                _log?.LogError(ex, "The write operation for event '{TEventMessage}' was not possible because of a connection issue.", typeof(TEventMessage));
+                                throw;
+                            }
+                            catch (Exception) {
+                                return;
+                            }
+                        }
                     }
-                    catch (OperationCanceledException) {
-                        _log?.LogTrace("Stopped sending event messages of type: '{TEventMessage}', because the running task was cancelled.", typeof(TEventMessage));
-                        throw;
+                    catch (Exception) when (_grpcStreamRequest == null && !streamWritingToken.IsCancellationRequested) {
+                        // Server side, the subscriber's call ended or a new subscriber replaced it.
                     }
-                    catch (Exception ex) when (ex is RpcException or InvalidOperationException) {
-                        _log?.LogError(ex, "The write operation for event '{TEventMessage}' was not possible because of a connection issue.", typeof(TEventMessage));
-                        throw;
+                    // The held call of a subscriber that is gone ends, and a server-side sender waits
+                    // for the next subscriber.
+                    if (_grpcStreamRequest == null && !streamWritingToken.IsCancellationRequested && _streamWriterComposite.StreamWriter == streamWriter) {
+                        StopStreamsWriters();
                     }
-                    catch (Exception) {
-                        return;
-                    }
-                }
+                } while (_grpcStreamRequest == null && !streamWritingToken.IsCancellationRequested);
             }
             finally {
-                // Every exit, including cancellation by Stop, stops the sender and raises
-                // ConnectionLost.
-                Stop();
+                // Every exit raises ConnectionLost. It stops the sender unless Stop already did, as
+                // a new Start may have followed that Stop.
+                if (!streamWritingToken.IsCancellationRequested) {
+                    Stop();
+                }
                 ConnectionLost?.Invoke(this);
                 _log?.LogTrace("The writer loop has completed, no more messages will be sent to the {SendStream}", _streamWriterComposite);
             }
@@ -121,13 +140,14 @@ namespace Fentania.Common.Connections.Streams {
         /// handler fail with an RpcException of that status.
         /// </summary>
         private void Stop(Status? status) {
-            if (_streamWritingCancellationTokenSource == null) {
+            // Taken in one step, so a Stop from the ending writer loop while this one runs returns here.
+            var streamWritingCancellationTokenSource = Interlocked.Exchange(ref _streamWritingCancellationTokenSource, null);
+            if (streamWritingCancellationTokenSource == null) {
                 return;
             }
             _log?.LogInformation("Stopping gRPC sending stream for {TEventMessage}.", typeof(TEventMessage));
-            _streamWritingCancellationTokenSource.Cancel();
-            _streamWritingCancellationTokenSource.Dispose();
-            _streamWritingCancellationTokenSource = null;
+            streamWritingCancellationTokenSource.Cancel();
+            streamWritingCancellationTokenSource.Dispose();
 
             _asyncClientStreamingCall?.Dispose();
             _asyncClientStreamingCall = null;
@@ -213,6 +233,8 @@ namespace Fentania.Common.Connections.Streams {
         }
 
         public async Task HandleClientEventStreamRequestAsync(IAsyncStreamWriter<TEventMessage> responseStream, ServerCallContext? context = null) {
+            // A sender that Stop or a full queue ended starts again for its next subscriber.
+            Start();
             StartStreamWriter(responseStream, context);
 
             // The server handler must not return until the sender stops, because returning would
