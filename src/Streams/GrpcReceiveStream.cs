@@ -8,8 +8,8 @@ using Microsoft.Extensions.Logging;
 
 namespace Fentania.Common.Connections.Streams {
     /// <summary>
-    /// Reads a server stream of events and hands each one to EventReceived until stopped;
-    /// connection errors raise ConnectionLost and reading restarts.
+    /// Reads a server stream of events and hands each one to EventReceived until stopped; the end
+    /// of the stream or a connection error raises ConnectionLost, and the next Start reads anew.
     /// </summary>
     public class GrpcReceiveStream<TEventMessage> : GrpcStreamBase
         where TEventMessage : IBufferMessage {
@@ -47,22 +47,24 @@ namespace Fentania.Common.Connections.Streams {
         private async Task StartStreamReadingAsync() {
             _log?.LogInformation("Starting gRPC receiving stream for '{TEventMessage}'.", typeof(TEventMessage));
 
-            // After an RpcException the loop reads again from the same call; only Stop ends it,
-            // because Stop clears the token source and the check then fails.
-            while (_readingStreamStoppingToken?.IsCancellationRequested == false) {
-                try {
-                    await StreamReadingLoopAsync().ConfigureAwait(false);
-                }
-                catch (RpcException ex) {
-                    _log?.LogError(ex, "Reading the receive stream for event '{TEventMessage}' was not possible because of a connection issue.", typeof(TEventMessage));
-                    ConnectionLost?.Invoke(this);
-                }
+            var readingStreamStoppingToken = _readingStreamStoppingToken;
+            try {
+                await StreamReadingLoopAsync().ConfigureAwait(false);
+            }
+            catch (RpcException ex) {
+                _log?.LogError(ex, "Reading the receive stream for event '{TEventMessage}' was not possible because of a connection issue.", typeof(TEventMessage));
+            }
+
+            // The server ended the stream or the call failed: reading stops until a new Start opens
+            // a new call. After Stop nothing is raised.
+            if (readingStreamStoppingToken is { IsCancellationRequested: false }) {
+                StopReceivingMessages();
+                ConnectionLost?.Invoke(this);
             }
         }
 
         private async Task StreamReadingLoopAsync() {
-            // MoveNext returns false when the server ends the stream, which ends this inner loop
-            // and lets the outer loop run again.
+            // MoveNext returns false when the server ends the stream, which ends this loop.
             while (await _asyncServerStreamingCall!.ResponseStream.MoveNext(_readingStreamStoppingToken!.Token).ConfigureAwait(false)) {
                 var @event = _asyncServerStreamingCall.ResponseStream.Current;
                 // Null events and events that arrive with no subscriber are skipped, not buffered.
