@@ -20,7 +20,9 @@ namespace Fentania.Common.Connections.DelegatingHandlers {
             }
             request.RequestUri = new UriBuilder {
                 Scheme = request.RequestUri.Scheme,
-                Host   = request.RequestUri.Host + _uri.PathAndQuery + request.RequestUri.AbsolutePath,
+                Host   = request.RequestUri.Host,
+                Port   = request.RequestUri.Port,
+                Path   = _uri.AbsolutePath.TrimEnd('/') + request.RequestUri.AbsolutePath,
             }.Uri;
 
             return base.SendAsync(request, cancellationToken);
