@@ -400,7 +400,13 @@ public abstract class GrpcConnectionBase : IGrpcConnection
 
     protected virtual void Dispose(bool disposing)
     {
+        if (disposing)
+        {
+            StopStateWatcher();
+            GrpcChannel?.Dispose();
+        }
         ClearControllerClients();
+        ConnectionState = ConnectorConnectionState.Disconnected;
     }
 
     public async ValueTask DisposeAsync()
