@@ -25,7 +25,7 @@ public sealed class EventServer : IAsyncDisposable
     public GrpcSendStream<Event> Sender { get; } = new();
     public TokenEndpoint Tokens { get; } = new(ClientId, ClientSecret);
     /// <summary>
-    /// "method authorization" of every gRPC call the server took.
+    /// "method authorization" of every gRPC call the server took; a Subscribe call is held by then.
     /// </summary>
     public ConcurrentQueue<string> Authorizations { get; } = new();
     public Uri Address => new(_app.Urls.First());
@@ -89,8 +89,9 @@ public sealed class EventServer : IAsyncDisposable
     {
         public override Task Subscribe(Empty request, IServerStreamWriter<Event> responseStream, ServerCallContext context)
         {
+            var held = server.Sender.HandleClientEventStreamRequestAsync(responseStream, context);
             server.Authorizations.Enqueue($"{context.Method} {context.RequestHeaders.GetValue("authorization")}");
-            return server.Sender.HandleClientEventStreamRequestAsync(responseStream, context);
+            return held;
         }
 
         public override async Task<Empty> Publish(IAsyncStreamReader<Event> requestStream, ServerCallContext context)

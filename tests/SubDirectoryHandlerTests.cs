@@ -1,0 +1,28 @@
+using Fentania.Common.Connections.DelegatingHandlers;
+
+namespace Fentania.Common.Connections.Tests;
+
+public class SubDirectoryHandlerTests
+{
+    [Theory]
+    [InlineData("https://127.0.0.1:37375/sub")]
+    [InlineData("https://127.0.0.1:37375/sub/")]
+    public async Task PutsTheSubdirectoryBeforeTheMethodPathAndKeepsThePort(string remoteAddress)
+    {
+        Uri? sentTo = null;
+        using var invoker = new HttpMessageInvoker(new SubDirectoryHandler(new RecordingHandler(uri => sentTo = uri), new Uri(remoteAddress)));
+
+        await invoker.SendAsync(new HttpRequestMessage(HttpMethod.Post, "https://127.0.0.1:37375/example.Events/Publish"), CancellationToken.None);
+
+        Assert.Equal("https://127.0.0.1:37375/sub/example.Events/Publish", sentTo?.AbsoluteUri);
+    }
+
+    private sealed class RecordingHandler(Action<Uri?> record) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            record(request.RequestUri);
+            return Task.FromResult(new HttpResponseMessage());
+        }
+    }
+}
