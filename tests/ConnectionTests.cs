@@ -80,6 +80,8 @@ public class ConnectionTests
         server.Sender.Stop();
         await lost.WaitAsync(Timeout);
         await connected.WaitAsync(Timeout);
+        // The stopped sender takes events again once the new Subscribe call is held.
+        Assert.True(SpinWait.SpinUntil(() => server.Authorizations.Count(call => call.StartsWith("/example.Events/Subscribe")) == 2, Timeout));
 
         Send(connection, "again");
         Assert.Equal("again", await NextAsync(received));
