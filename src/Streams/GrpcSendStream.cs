@@ -83,6 +83,7 @@ namespace Fentania.Common.Connections.Streams {
             try {
                 _log?.LogTrace("Start sending event messages of type: {TEventMessage}.", typeof(TEventMessage));
                 // A server-side sender serves one subscriber after another until it is stopped.
+                bool ServesNextSubscriber() => _grpcStreamRequest == null && !streamWritingToken.IsCancellationRequested;
                 do {
                     // Blocks until a writer is set. The result is ignored, so a cancelled wait falls
                     // through to the loop, and the combined token ends it.
@@ -92,8 +93,8 @@ namespace Fentania.Common.Connections.Streams {
                     // remote call's cancellation. Either one stops the loop.
                     using var combinedCancellationToken = streamWritingToken.CombineWith(_streamWriterComposite.CancellationToken);
                     try {
-                        // Checking the token first avoids reading a message once cancellation is already
-                        // known.
+                        // Checking the token first avoids reading a message once cancellation is
+                        // already known.
                         while (!combinedCancellationToken.Token.IsCancellationRequested && await _messageChannel.Reader.WaitToReadAsync(combinedCancellationToken.Token).ConfigureAwait(false)) {
                             try {
                                 TEventMessage message = await _messageChannel.Reader.ReadAsync(combinedCancellationToken.Token).ConfigureAwait(false);
@@ -112,15 +113,15 @@ namespace Fentania.Common.Connections.Streams {
                             }
                         }
                     }
-                    catch (Exception) when (_grpcStreamRequest == null && !streamWritingToken.IsCancellationRequested) {
+                    catch (Exception) when (ServesNextSubscriber()) {
                         // Server side, the subscriber's call ended or a new subscriber replaced it.
                     }
                     // The held call of a subscriber that is gone ends, and a server-side sender waits
                     // for the next subscriber.
-                    if (_grpcStreamRequest == null && !streamWritingToken.IsCancellationRequested && _streamWriterComposite.StreamWriter == streamWriter) {
+                    if (ServesNextSubscriber() && _streamWriterComposite.StreamWriter == streamWriter) {
                         StopStreamsWriters();
                     }
-                } while (_grpcStreamRequest == null && !streamWritingToken.IsCancellationRequested);
+                } while (ServesNextSubscriber());
             }
             finally {
                 // Every exit raises ConnectionLost. It stops the sender unless Stop already did, as
