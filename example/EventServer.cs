@@ -90,18 +90,21 @@ public sealed class EventServer : IAsyncDisposable
         public override Task Subscribe(Empty request, IServerStreamWriter<Event> responseStream, ServerCallContext context)
         {
             var held = server.Sender.HandleClientEventStreamRequestAsync(responseStream, context);
-            server.Authorizations.Enqueue($"{context.Method} {context.RequestHeaders.GetValue("authorization")}");
+            Record(context);
             return held;
         }
 
         public override async Task<Empty> Publish(IAsyncStreamReader<Event> requestStream, ServerCallContext context)
         {
-            server.Authorizations.Enqueue($"{context.Method} {context.RequestHeaders.GetValue("authorization")}");
+            Record(context);
             await foreach (var @event in requestStream.ReadAllAsync(context.CancellationToken))
             {
                 server.Sender.TrySendEvent(@event);
             }
             return new Empty();
         }
+
+        private void Record(ServerCallContext context) =>
+            server.Authorizations.Enqueue($"{context.Method} {context.RequestHeaders.GetValue("authorization")}");
     }
 }
