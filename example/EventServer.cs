@@ -11,7 +11,8 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 namespace Fentania.Common.Connections.Example;
 
 /// <summary>
-/// Plays the remote gRPC server on https://127.0.0.1 with a self-signed certificate: Publish hands
+/// Plays the remote gRPC server on https://127.0.0.1 with a self-signed certificate, or on
+/// http://127.0.0.1 with HTTP/2 alone: Publish hands
 /// every event to <see cref="Sender"/>, which writes it to the Subscribe call it holds. GET / answers
 /// the connection's probe, and the token stand-in answers the sign-in requests.
 /// </summary>
@@ -30,15 +31,19 @@ public sealed class EventServer : IAsyncDisposable
     public ConcurrentQueue<string> Authorizations { get; } = new();
     public Uri Address => new(_app.Urls.First());
 
-    private EventServer(int port)
+    private EventServer(int port, bool https)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.UseShutdownTimeout(TimeSpan.Zero);
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
         {
-            listen.Protocols = HttpProtocols.Http1AndHttp2;
-            listen.UseHttps(CreateSelfSignedCertificate());
+            // Without TLS, Kestrel takes HTTP/2 only on an endpoint that serves HTTP/2 alone.
+            listen.Protocols = https ? HttpProtocols.Http1AndHttp2 : HttpProtocols.Http2;
+            if (https)
+            {
+                listen.UseHttps(CreateSelfSignedCertificate());
+            }
         }));
         builder.Services.AddGrpc();
         builder.Services.AddSingleton(this);
@@ -51,9 +56,9 @@ public sealed class EventServer : IAsyncDisposable
     /// <summary>
     /// Starts a server on the given port of 127.0.0.1, or on a free one.
     /// </summary>
-    public static async Task<EventServer> StartAsync(int port = 0)
+    public static async Task<EventServer> StartAsync(int port = 0, bool https = true)
     {
-        var server = new EventServer(port);
+        var server = new EventServer(port, https);
         await server._app.StartAsync();
         return server;
     }

@@ -46,6 +46,25 @@ public class ConnectionTests
     }
 
     [Fact]
+    public async Task PutsTheTokenOnCallsToAPlainHttpAddress()
+    {
+        // The http server takes HTTP/2 alone, so the sign-in is on the https one and the call is
+        // made without waiting for the probe.
+        await using var signIn = await EventServer.StartAsync();
+        await using var server = await EventServer.StartAsync(https: false);
+        await using var connection = new ConnectionWithPlainClient();
+        var options = signIn.ConnectionOptions();
+        options.RemoteAddress = server.Address;
+
+        connection.Connect(options);
+        using var call = connection.Plain!.Publish();
+        await call.RequestStream.CompleteAsync();
+        await call.ResponseAsync.WaitAsync(Timeout);
+
+        Assert.Equal([$"/example.Events/Publish Bearer {signIn.Tokens.LastToken}"], server.Authorizations);
+    }
+
+    [Fact]
     public async Task ReportsTheLostServerAndConnectsAgainWithANewTokenOnceItIsBack()
     {
         var server = await EventServer.StartAsync();

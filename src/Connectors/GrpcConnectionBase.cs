@@ -216,6 +216,7 @@ public abstract class GrpcConnectionBase : IGrpcConnection
             MaxReceiveMessageSize = GrpcConnectionOptions.MaxMessageSize * 1024 * 1024,
             MaxSendMessageSize = GrpcConnectionOptions.MaxMessageSize * 1024 * 1024,
             Credentials = ChannelCredentials.Create(GrpcConnectionOptions.RemoteAddress.Scheme.Equals(Uri.UriSchemeHttps) ? ChannelCredentials.SecureSsl : ChannelCredentials.Insecure, CallCredentials.FromInterceptor(ChannelAuthenticationInterceptorAsync)),
+            UnsafeUseInsecureChannelCallCredentials = true, // the token also goes on calls to a plain http RemoteAddress
             HttpHandler = !OperatingSystem.IsBrowser() ? CreateHttpHandler(GrpcConnectionOptions.RemoteAddress) : null,
             HttpClient = OperatingSystem.IsBrowser() ? GrpcConnectionOptions.HttpClient : null
         };
