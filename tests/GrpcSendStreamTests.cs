@@ -63,6 +63,20 @@ public class GrpcSendStreamTests
         await lateCall.WaitAsync(Timeout);
     }
 
+    [Fact]
+    public void TheServerStreamWriterCompositeTakesANewSubscriberAfterItWasCleared()
+    {
+        var composite = new ServerStreamWriterComposite<Event>();
+        var first = new Subscriber();
+        composite.SetStreamWriter(first, first.Context);
+        composite.ClearStreamWriter();
+
+        var second = new Subscriber();
+        composite.SetStreamWriter(second, second.Context);
+        Assert.True(composite.IsAvailable);
+        Assert.False(composite.CancellationToken.IsCancellationRequested);
+    }
+
     /// <summary>
     /// A response stream that records what is written to it, and optionally never completes a write.
     /// </summary>

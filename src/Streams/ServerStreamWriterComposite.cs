@@ -20,7 +20,7 @@ internal sealed class ServerStreamWriterComposite<TEventMessage>
     /// <summary>
     /// Cancels the Stream when the GRPC host shuts down.
     /// </summary>
-    private readonly CancellationTokenSource _streamStoppingCancellationTokenSource = new();
+    private CancellationTokenSource _streamStoppingCancellationTokenSource = new();
 
     /// <summary>
     /// Composites the <see cref="_streamStoppingCancellationTokenSource"/> and the cancellation of the <see cref="ServerCallContext"/> into one <see cref="CancellationTokenSource"/>.
@@ -78,6 +78,8 @@ internal sealed class ServerStreamWriterComposite<TEventMessage>
         // tells anyone still writing to stop.
         _streamStoppingCancellationTokenSource.Cancel();
         _streamStoppingCancellationTokenSource.Dispose();
+        // A cancelled source cannot be reused, so the next stream gets a fresh one.
+        _streamStoppingCancellationTokenSource = new();
         StreamWriter = null;
         CallContext = null;
         // Once this is null, CancellationToken returns CancellationToken.None rather than a token
