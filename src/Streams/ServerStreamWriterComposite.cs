@@ -60,6 +60,7 @@ internal sealed class ServerStreamWriterComposite<TEventMessage>
         // writer, context and token untouched.
         StreamWriter = streamWriter ?? throw new ArgumentNullException(nameof(streamWriter), "The stream writer cannot be null.");
         CallContext = callContext ?? throw new ArgumentNullException(nameof(callContext), "The call context cannot be null when initializing an stream.");
+        _tokenSource?.Dispose();
         _tokenSource = CancellationTokenSource.CreateLinkedTokenSource(_streamStoppingCancellationTokenSource.Token, CallContext?.CancellationToken ?? CancellationToken.None);
         // Signal only after the writer, context and linked token are assigned, so a waiter that
         // resumes already sees a usable stream and its cancellation token.

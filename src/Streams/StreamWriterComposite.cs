@@ -31,6 +31,7 @@ namespace Fentania.Common.Connections.Streams {
             CallContext  = callContext;
             // The linked token is cancelled either by clearing the writer or by the remote call
             // ending.
+            _tokenSource?.Dispose();
             _tokenSource = CancellationTokenSource.CreateLinkedTokenSource(_streamStoppingCancellationTokenSource.Token, CallContext?.CancellationToken ?? CancellationToken.None);
             _streamWriterAvailableResetEvent.Set();
         }
