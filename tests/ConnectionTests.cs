@@ -131,6 +131,22 @@ public class ConnectionTests
     }
 
     [Fact]
+    public async Task DisconnectWhileTheServerIsAwayStopsWatchingForIt()
+    {
+        var server = await EventServer.StartAsync();
+        var options = server.ConnectionOptions();
+        await server.DisposeAsync();
+        await using var connection = new EventsConnection();
+        connection.Connect(options);
+        await connection.DisconnectAsync();
+
+        await using var restarted = await EventServer.StartAsync(options.RemoteAddress.Port);
+        // A watcher signs in before each probe, and probes every 5 s.
+        await Task.Delay(TimeSpan.FromSeconds(7));
+        Assert.Null(restarted.Tokens.LastToken);
+    }
+
+    [Fact]
     public async Task WithSslVerificationTheValidationCallbackDecides()
     {
         await using var server = await EventServer.StartAsync();

@@ -141,6 +141,9 @@ public abstract class GrpcConnectionBase : IGrpcConnection
 
     public virtual async Task DisconnectAsync()
     {
+        // The watcher stops first, also when not connected, so it neither connects again later nor
+        // starts the clients while the channel shuts down.
+        StopStateWatcher();
         if (!_initialized || ConnectionState != ConnectorConnectionState.Connected)
         {
             return;
@@ -149,7 +152,6 @@ public abstract class GrpcConnectionBase : IGrpcConnection
         try
         {
             await DisconnectCoreAsync().ConfigureAwait(false);
-            StopStateWatcher();
         }
         catch (Exception e)
         {
