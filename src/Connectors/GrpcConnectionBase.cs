@@ -43,6 +43,7 @@ public abstract class GrpcConnectionBase : IGrpcConnection
     {
         ValidateGrpcConnectionOptions();
         SetAuthenticationTokenProvider();
+        GrpcChannel?.Dispose();
         GrpcChannel = CreateGrpcChannel();
         InitializeClients(GrpcChannel);
         _initialized = true;
@@ -136,6 +137,7 @@ public abstract class GrpcConnectionBase : IGrpcConnection
             return;
         }
         
+        (_authenticationTokenProvider as IDisposable)?.Dispose();
         _authenticationTokenProvider = new AuthenticationHandler(CreateSocketHttpHandler(), GrpcConnectionOptions);
     }
 
@@ -407,6 +409,7 @@ public abstract class GrpcConnectionBase : IGrpcConnection
         {
             StopStateWatcher();
             GrpcChannel?.Dispose();
+            (_authenticationTokenProvider as IDisposable)?.Dispose();
         }
         ClearControllerClients();
         ConnectionState = ConnectorConnectionState.Disconnected;
@@ -433,6 +436,7 @@ public abstract class GrpcConnectionBase : IGrpcConnection
         {
             await GrpcChannel.ShutdownAsync();
         }
+        (_authenticationTokenProvider as IDisposable)?.Dispose();
     }
 
     #endregion
