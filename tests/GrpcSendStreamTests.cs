@@ -64,6 +64,16 @@ public class GrpcSendStreamTests
     }
 
     [Fact]
+    public void StopsAfterAWriterThatIsNotAResponseStreamWasGiven()
+    {
+        var sender = new GrpcSendStream<Event>();
+        sender.StartStreamWriter(new RequestStream(), new Subscriber().Context);
+
+        sender.Stop();
+        Assert.False(sender.TrySendEvent(new Event { Text = "after" }));
+    }
+
+    [Fact]
     public void TheServerStreamWriterCompositeTakesANewSubscriberAfterItWasCleared()
     {
         var composite = new ServerStreamWriterComposite<Event>();
@@ -97,6 +107,13 @@ public class GrpcSendStreamTests
         }
 
         public async Task<string> NextAsync() => await _written.Reader.ReadAsync().AsTask().WaitAsync(Timeout);
+    }
+
+    private sealed class RequestStream : IAsyncStreamWriter<Event>
+    {
+        public WriteOptions? WriteOptions { get; set; }
+
+        public Task WriteAsync(Event message) => Task.CompletedTask;
     }
 
     private sealed class CallContext(CancellationToken cancellationToken) : ServerCallContext

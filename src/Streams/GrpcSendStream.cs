@@ -158,8 +158,8 @@ namespace Fentania.Common.Connections.Streams {
 
         private void StopStreamsWriters(Status? status = default) {
             _log?.LogDebug("Stopping the stream and thereby ending the stream connection to the remote device.");
-            // Skips when there is no writer. It also skips for a server writer whose handler task
-            // source was never created, because completing it would dereference null.
+            // Skips when there is no writer, and for a server writer whose handler task source was
+            // not created yet. Other writers have no handler task to complete.
             if (!_streamWriterComposite.IsAvailable || _streamWriterComposite.StreamWriter is IServerStreamWriter<TEventMessage> && _writerTaskCompletionSource == null) {
                 return;
             }
@@ -169,10 +169,10 @@ namespace Fentania.Common.Connections.Streams {
             _streamWriterComposite.ClearStreamWriter();
 
             if (!status.HasValue) {
-                _writerTaskCompletionSource!.SetResult();
+                _writerTaskCompletionSource?.TrySetResult();
             }
             else {
-                _writerTaskCompletionSource!.SetException(new RpcException(status.Value));
+                _writerTaskCompletionSource?.TrySetException(new RpcException(status.Value));
             }
             _log?.LogTrace("The stream has been closed.");
         }
