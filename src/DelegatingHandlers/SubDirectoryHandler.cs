@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Fentania.Common.Connections.DelegatingHandlers {
     /// <summary>
-    /// Inserts the configured path in front of each request path.
+    /// Inserts the configured path in front of each request path, keeping the query.
     /// </summary>
     internal sealed class SubDirectoryHandler : DelegatingHandler {
         private readonly Uri _uri;
@@ -23,6 +23,7 @@ namespace Fentania.Common.Connections.DelegatingHandlers {
                 Host   = request.RequestUri.Host,
                 Port   = request.RequestUri.Port,
                 Path   = _uri.AbsolutePath.TrimEnd('/') + request.RequestUri.AbsolutePath,
+                Query  = request.RequestUri.Query,
             }.Uri;
 
             return base.SendAsync(request, cancellationToken);
