@@ -27,9 +27,11 @@ internal class AuthenticationHandler(HttpMessageHandler httpClientHandler, GrpcC
 
     public async ValueTask<AuthenticationToken> GetTokenAsync(CancellationToken token = default)
     {
-        if (AccessToken?.ValidUntil != null && DateTime.UtcNow < AccessToken.ValidUntil.Value.AddMinutes(-1))
+        // Read once, as ResetToken may clear it on another thread.
+        var accessToken = AccessToken;
+        if (accessToken?.ValidUntil != null && DateTime.UtcNow < accessToken.ValidUntil.Value.AddMinutes(-1))
         {
-            return AccessToken;
+            return accessToken;
         }
         var request = new HttpRequestMessage(HttpMethod.Post, $"{AuthenticationEndpoint}/{AuthenticationEndpointPath}")
         {
@@ -52,13 +54,13 @@ internal class AuthenticationHandler(HttpMessageHandler httpClientHandler, GrpcC
             throw new AuthenticationException($"{accessTokenResult?.Error}: {accessTokenResult?.ErrorDescription}");
         }
 
-        AccessToken = new AuthenticationToken
+        accessToken = AccessToken = new AuthenticationToken
         {
             Scheme = accessTokenResult.TokenType,
             Value = accessTokenResult.AccessToken,
             ValidUntil = DateTime.UtcNow.AddSeconds(accessTokenResult.ExpiresIn ?? 0)
         };
-        return AccessToken;
+        return accessToken;
     }
 
     public void ResetToken()
