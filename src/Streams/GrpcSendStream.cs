@@ -108,7 +108,8 @@ namespace Fentania.Common.Connections.Streams {
                                 _log?.LogError(ex, "The write operation for event '{TEventMessage}' was not possible because of a connection issue.", typeof(TEventMessage));
                                 throw;
                             }
-                            catch (Exception) {
+                            catch (Exception ex) {
+                                _log?.LogError(ex, "Sending event '{TEventMessage}' failed, so the sender stops.", typeof(TEventMessage));
                                 return;
                             }
                         }
