@@ -93,10 +93,11 @@ namespace Fentania.Common.Connections.Streams {
 
         private void StopReceivingMessages() {
             _log?.LogInformation("Stopping gRPC receiving stream for '{TEventMessage}'.", typeof(TEventMessage));
-            // Cancel comes before Dispose so that a pending MoveNext sees the cancellation.
-            _readingStreamStoppingToken?.Cancel();
-            _readingStreamStoppingToken?.Dispose();
-            _readingStreamStoppingToken = null;
+            // Taken in one step, so the loop's own Stop and the connection's at once do not both
+            // cancel it. Cancel comes before Dispose so that a pending MoveNext sees the cancellation.
+            var readingStreamStoppingToken = Interlocked.Exchange(ref _readingStreamStoppingToken, null);
+            readingStreamStoppingToken?.Cancel();
+            readingStreamStoppingToken?.Dispose();
 
             _asyncServerStreamingCall?.Dispose();
             _asyncServerStreamingCall = null;
