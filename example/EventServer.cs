@@ -12,9 +12,9 @@ namespace Fentania.Common.Connections.Example;
 
 /// <summary>
 /// Plays the remote gRPC server on https://127.0.0.1 with a self-signed certificate, or on
-/// http://127.0.0.1 with HTTP/2 alone: Publish hands
-/// every event to <see cref="Sender"/>, which writes it to the Subscribe call it holds. GET / answers
-/// the connection's probe, and the token stand-in answers the sign-in requests.
+/// http://127.0.0.1 with HTTP/2 alone: Publish hands every event to <see cref="Sender"/>, which
+/// writes it to the Subscribe call it holds. GET / answers the connection's probe, and the token
+/// stand-in answers the sign-in requests.
 /// </summary>
 public sealed class EventServer : IAsyncDisposable
 {

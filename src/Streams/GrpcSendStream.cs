@@ -160,7 +160,7 @@ namespace Fentania.Common.Connections.Streams {
         private void StopStreamsWriters(Status? status = default) {
             _log?.LogDebug("Stopping the stream and thereby ending the stream connection to the remote device.");
             // Skips when there is no writer, and for a server writer whose handler task source was
-            // not created yet. Other writers have no handler task to complete.
+            // not created yet. Another writer is cleared even when it has no handler task.
             if (!_streamWriterComposite.IsAvailable || _streamWriterComposite.StreamWriter is IServerStreamWriter<TEventMessage> && _writerTaskCompletionSource == null) {
                 return;
             }

@@ -29,9 +29,9 @@ namespace Fentania.Common.Connections.Streams {
         public void SetStreamWriter(IAsyncStreamWriter<TEventMessage> streamWriter, ServerCallContext? callContext = null) {
             StreamWriter = streamWriter ?? throw new ArgumentNullException(nameof(streamWriter), "The stream writer cannot be null.");
             CallContext  = callContext;
+            _tokenSource?.Dispose();
             // The linked token is cancelled either by clearing the writer or by the remote call
             // ending.
-            _tokenSource?.Dispose();
             _tokenSource = CancellationTokenSource.CreateLinkedTokenSource(_streamStoppingCancellationTokenSource.Token, CallContext?.CancellationToken ?? CancellationToken.None);
             _streamWriterAvailableResetEvent.Set();
         }
