@@ -13,10 +13,10 @@ namespace Fentania.Common.Connections.Streams {
     /// </summary>
     public class GrpcReceiveStream<TEventMessage> : GrpcStreamBase
         where TEventMessage : IBufferMessage {
-        private readonly ILogger _log;
+        private readonly ILogger? _log;
         private readonly GrpcEventStreamRequestAsync<TEventMessage> _grpcStreamRequest;
         private AsyncServerStreamingCall<TEventMessage>? _asyncServerStreamingCall;
-        private CancellationTokenSource? _readingStreamStoppingToken;
+        private CancellationTokenSource? _readingStreamStoppingTokenSource;
 
         public event Func<object, TEventMessage, Task>? EventReceived;
 
@@ -31,14 +31,14 @@ namespace Fentania.Common.Connections.Streams {
 
             // A second Start while a live token source exists is ignored, so only one reader loop
             // runs at a time.
-            if (_readingStreamStoppingToken is { IsCancellationRequested: false }) {
+            if (_readingStreamStoppingTokenSource is { IsCancellationRequested: false }) {
                 return;
             }
-            _readingStreamStoppingToken = new CancellationTokenSource();
+            _readingStreamStoppingTokenSource = new CancellationTokenSource();
 
             // The call is tied to the stopping token, so Stop cancels both the pending MoveNext
             // and the call itself.
-            _asyncServerStreamingCall = _grpcStreamRequest.Invoke(new Empty(), default, DateTime.MaxValue, _readingStreamStoppingToken.Token);
+            _asyncServerStreamingCall = _grpcStreamRequest.Invoke(new Empty(), default, DateTime.MaxValue, _readingStreamStoppingTokenSource.Token);
             Task.Factory
                 .StartNew(StartStreamReadingAsync, token, TaskCreationOptions.LongRunning, TaskScheduler.Default)
                 .ContinueWith(HandleStreamReadingException, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
@@ -47,7 +47,7 @@ namespace Fentania.Common.Connections.Streams {
         private async Task StartStreamReadingAsync() {
             _log?.LogInformation("Starting gRPC receiving stream for '{TEventMessage}'.", typeof(TEventMessage));
 
-            var readingStreamStoppingToken = _readingStreamStoppingToken;
+            var readingStreamStoppingTokenSource = _readingStreamStoppingTokenSource;
             try {
                 await StreamReadingLoopAsync().ConfigureAwait(false);
             }
@@ -57,7 +57,7 @@ namespace Fentania.Common.Connections.Streams {
 
             // The server ended the stream or the call failed: reading stops until a new Start opens
             // a new call. After Stop nothing is raised.
-            if (readingStreamStoppingToken is { IsCancellationRequested: false }) {
+            if (readingStreamStoppingTokenSource is { IsCancellationRequested: false }) {
                 StopReceivingMessages();
                 ConnectionLost?.Invoke(this);
             }
@@ -65,10 +65,10 @@ namespace Fentania.Common.Connections.Streams {
 
         private async Task StreamReadingLoopAsync() {
             // MoveNext returns false when the server ends the stream, which ends this loop.
-            while (await _asyncServerStreamingCall!.ResponseStream.MoveNext(_readingStreamStoppingToken!.Token).ConfigureAwait(false)) {
+            while (await _asyncServerStreamingCall!.ResponseStream.MoveNext(_readingStreamStoppingTokenSource!.Token).ConfigureAwait(false)) {
                 var @event = _asyncServerStreamingCall.ResponseStream.Current;
                 // Null events and events that arrive with no subscriber are skipped, not buffered.
-                if (EventReceived == null || @event == null!) {
+                if (EventReceived == null || @event == null) {
                     continue;
                 }
                 // A callback that throws must not end reading, so its exception is swallowed and
@@ -95,9 +95,9 @@ namespace Fentania.Common.Connections.Streams {
             _log?.LogInformation("Stopping gRPC receiving stream for '{TEventMessage}'.", typeof(TEventMessage));
             // Taken in one step, so the loop's own Stop and the connection's at once do not both
             // cancel it. Cancel comes before Dispose so that a pending MoveNext sees the cancellation.
-            var readingStreamStoppingToken = Interlocked.Exchange(ref _readingStreamStoppingToken, null);
-            readingStreamStoppingToken?.Cancel();
-            readingStreamStoppingToken?.Dispose();
+            var readingStreamStoppingTokenSource = Interlocked.Exchange(ref _readingStreamStoppingTokenSource, null);
+            readingStreamStoppingTokenSource?.Cancel();
+            readingStreamStoppingTokenSource?.Dispose();
 
             _asyncServerStreamingCall?.Dispose();
             _asyncServerStreamingCall = null;
