@@ -302,10 +302,10 @@ public abstract class GrpcConnectionBase : IGrpcConnection
         var clients = GetControllerClients();
         if (clients.Count == 0) return;
         _log?.LogDebug("Starting all the controller gRPC clients.");
-        foreach (var controllerClient in clients.SelectMany(client => client.EventStreams))
+        foreach (var eventStream in clients.SelectMany(client => client.EventStreams))
         {
-            controllerClient.Start(token);
-            controllerClient.ConnectionLost ??= OnRequestFailure;
+            eventStream.Start(token);
+            eventStream.ConnectionLost ??= OnRequestFailure;
         }
     }
 
@@ -323,7 +323,7 @@ public abstract class GrpcConnectionBase : IGrpcConnection
 
     private protected List<IControllerClient> GetControllerClients()
     {
-        return GetControllerClientProperties().Select<PropertyInfo, object?>(p => p.GetValue(this)).OfType<IControllerClient>().ToList();
+        return GetControllerClientProperties().Select(p => p.GetValue(this)).OfType<IControllerClient>().ToList();
     }
 
     private protected void ClearControllerClients()
