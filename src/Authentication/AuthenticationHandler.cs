@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Net.Http.Json;
 using System.Runtime.Versioning;
 using System.Security.Authentication;
 using System.Text.Json;

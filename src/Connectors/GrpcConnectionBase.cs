@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Reflection;
-using System.Net;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Fentania.Common.Connections.Authentication;
@@ -9,7 +8,6 @@ using Fentania.Common.Connections.Connectors.Interfaces;
 using Fentania.Common.Connections.DelegatingHandlers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Net.Http.Headers;
-using Timer = System.Threading.Timer;
 
 namespace Fentania.Common.Connections.Connectors;
 

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
@@ -8,7 +7,6 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.VisualStudio.Threading;
-using CancellationTokenExtensions = Microsoft.VisualStudio.Threading.CancellationTokenExtensions;
 
 namespace Fentania.Common.Connections.Streams {
     /// <summary>

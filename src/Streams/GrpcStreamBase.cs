@@ -1,8 +1,5 @@
 using System;
 using System.Threading;
-using Google.Protobuf;
-using Grpc.Core;
-using Microsoft.VisualStudio.Threading;
 
 namespace Fentania.Common.Connections.Streams {
     /// <summary>
