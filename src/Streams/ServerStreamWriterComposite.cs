@@ -56,12 +56,10 @@ internal sealed class ServerStreamWriterComposite<TEventMessage>
     [MemberNotNull(nameof(StreamWriter), nameof(CallContext))]
     public void SetStreamWriter(IServerStreamWriter<TEventMessage> streamWriter, ServerCallContext callContext)
     {
-        // Both null checks run before any field changes, so a throwing call leaves the previous
-        // writer, context and token untouched.
         StreamWriter = streamWriter ?? throw new ArgumentNullException(nameof(streamWriter), "The stream writer cannot be null.");
         CallContext = callContext ?? throw new ArgumentNullException(nameof(callContext), "The call context cannot be null when initializing an stream.");
         _tokenSource?.Dispose();
-        _tokenSource = CancellationTokenSource.CreateLinkedTokenSource(_streamStoppingCancellationTokenSource.Token, CallContext?.CancellationToken ?? CancellationToken.None);
+        _tokenSource = CancellationTokenSource.CreateLinkedTokenSource(_streamStoppingCancellationTokenSource.Token, CallContext.CancellationToken);
         // Signal only after the writer, context and linked token are assigned, so a waiter that
         // resumes already sees a usable stream and its cancellation token.
         _streamWriterAvailableResetEvent.Set();
@@ -100,8 +98,8 @@ internal sealed class ServerStreamWriterComposite<TEventMessage>
         {
             // While no stream is set, CancellationToken is None, so only the caller's token can
             // end the wait. If the event is already set, the wait completes at once.
-            using var cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(token, CancellationToken);
-            await _streamWriterAvailableResetEvent.WaitAsync(cancellationToken.Token).ConfigureAwait(false);
+            using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, CancellationToken);
+            await _streamWriterAvailableResetEvent.WaitAsync(linkedTokenSource.Token).ConfigureAwait(false);
             return true;
         }
         catch (OperationCanceledException)

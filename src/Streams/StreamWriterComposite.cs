@@ -55,8 +55,8 @@ namespace Fentania.Common.Connections.Streams {
         /// </summary>
         public async Task<bool> WaitForStreamWriterAsync(CancellationToken token) {
             try {
-                using CancellationTokenSource cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(token, CancellationToken);
-                await _streamWriterAvailableResetEvent.WaitAsync(cancellationToken.Token).ConfigureAwait(false);
+                using CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, CancellationToken);
+                await _streamWriterAvailableResetEvent.WaitAsync(linkedTokenSource.Token).ConfigureAwait(false);
                 return true;
             }
             catch (OperationCanceledException) {
