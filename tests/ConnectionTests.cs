@@ -42,6 +42,8 @@ public class ConnectionTests
         Assert.Equal("two", await NextAsync(received));
         Assert.NotNull(connection.Plain);
         var authorization = $"Bearer {server.Tokens.LastToken}";
+        // The server records a Subscribe call just after it hands the call to its sender.
+        Assert.True(SpinWait.SpinUntil(() => server.Authorizations.Count == 2, Timeout));
         Assert.Equal([$"/example.Events/Publish {authorization}", $"/example.Events/Subscribe {authorization}"], server.Authorizations.Order());
     }
 
@@ -83,7 +85,8 @@ public class ConnectionTests
         await connected.WaitAsync(Timeout);
         Send(connection, "back");
         Assert.Equal("back", await NextAsync(received));
-        Assert.Contains($"/example.Events/Subscribe Bearer {restarted.Tokens.LastToken}", restarted.Authorizations);
+        var subscribe = $"/example.Events/Subscribe Bearer {restarted.Tokens.LastToken}";
+        Assert.True(SpinWait.SpinUntil(() => restarted.Authorizations.Contains(subscribe), Timeout));
     }
 
     [Fact]
